@@ -214,7 +214,7 @@ namespace test_thread
 					uploadList.Clear();
 					downloadList.Clear();
 					//delete PrivateHistory
-					privateHistory.Clear();
+					lock (privateHistory) privateHistory.Clear();
 					System.Console.Write("Node " + node_id + " disconnected\n");
 					// Pauses up to 500 ms after leaving before the node loop runs again.
 					Thread.Sleep(Program.r.Next(500));
@@ -228,19 +228,25 @@ namespace test_thread
 		/// </summary>
 		private long getPrivateUpload(int nodeId)
 		{
-			foreach (PrHistoryNode prhn in privateHistory)
+			lock (privateHistory)
 			{
-				if (prhn.returnNodeId() == nodeId) return prhn.returnUpload();
+				foreach (PrHistoryNode prhn in privateHistory)
+				{
+					if (prhn.returnNodeId() == nodeId) return prhn.returnUpload();
+				}
+				return 0;
 			}
-			return 0;
 		}
 		private long getPrivateDownload(int nodeId)
 		{
-			foreach (PrHistoryNode prhn in privateHistory)
+			lock (privateHistory)
 			{
-				if (prhn.returnNodeId() == nodeId) return prhn.returnDownload();
+				foreach (PrHistoryNode prhn in privateHistory)
+				{
+					if (prhn.returnNodeId() == nodeId) return prhn.returnDownload();
+				}
+				return 0;
 			}
-			return 0;
 		}
 		/// <summary>
 		/// Adds exactly one chunk per call; true records an upload to nodeId, false a download from
@@ -248,25 +254,28 @@ namespace test_thread
 		/// </summary>
 		private void UpdatePrivateHistory(int nodeId, bool UpOrDown)
 		{
-			bool exists = false;
-			foreach (PrHistoryNode prhn in privateHistory)
+			lock (privateHistory)
 			{
-				if (prhn.returnNodeId() == nodeId)
+				bool exists = false;
+				foreach (PrHistoryNode prhn in privateHistory)
 				{
-					//entry exists increment
-					if (UpOrDown==true)prhn.IncUpload(1);
-					else prhn.IncDownload(1);
-					exists = true;
+					if (prhn.returnNodeId() == nodeId)
+					{
+						//entry exists increment
+						if (UpOrDown==true)prhn.IncUpload(1);
+						else prhn.IncDownload(1);
+						exists = true;
+					}
 				}
+				if (!exists)
+				{
+					//create entry
+					PrHistoryNode n = new PrHistoryNode(nodeId);
+					if (UpOrDown == true)n.IncUpload(1);
+					else n.IncDownload(1);
+					privateHistory.Add(n);
+				}			
 			}
-			if (!exists)
-			{
-				//create entry
-				PrHistoryNode n = new PrHistoryNode(nodeId);
-				if (UpOrDown == true)n.IncUpload(1);
-				else n.IncDownload(1);
-				privateHistory.Add(n);
-			}			
 		}
 		/// <summary>
 		/// this function is called by another node to inform this node

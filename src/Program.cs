@@ -30,12 +30,10 @@ namespace test_thread
         public static Random r = new Random();
 
         public static void InitWriter() {
-            // FileMode.OpenOrCreate does not truncate, so a shorter run leaves the tail of an
-            // older results file in place.
             if (Program.TEST_WITH_INCENTIVES == 0)
-                file = new FileStream("peiramata/xwris_incentives/7.txt", FileMode.OpenOrCreate, FileAccess.Write);
+                file = new FileStream("peiramata/xwris_incentives/7.txt", FileMode.Create, FileAccess.Write);
             else
-                file = new FileStream("peiramata/me_incentives/7.txt", FileMode.OpenOrCreate, FileAccess.Write);
+                file = new FileStream("peiramata/me_incentives/7.txt", FileMode.Create, FileAccess.Write);
             sw = new StreamWriter(file);
         }
 
@@ -85,10 +83,13 @@ namespace test_thread
 
         public Node getNode(int id)
         {
-            foreach (Node n in this.AllNodesList)
+            lock (AllNodesList)
             {
-                if (n.returnNodeId() == id)
-                    return n;
+                foreach (Node n in this.AllNodesList)
+                {
+                    if (n.returnNodeId() == id)
+                        return n;
+                }
             }
             return null;
         }
@@ -106,9 +107,8 @@ namespace test_thread
         public Document returnRandDoc(Program pr)
         {
             int randId;
-            // The upper bound is exclusive, so document 0 and document SYSTEM_CAPACITY are never
-            // picked; ids run from 1 to 29.
-            randId = r.Next(1, Document.SYSTEM_CAPACITY);
+            // The upper bound is exclusive, so ids run from 0 to SYSTEM_CAPACITY - 1, as in InitDocs.
+            randId = r.Next(0, Document.SYSTEM_CAPACITY);
             foreach (Document d in pr.AllDocsList)
             {
                 if (d.returnDocId() == randId)
@@ -152,10 +152,12 @@ namespace test_thread
 
         private void createNode()
         {
-            // The random id is not checked for uniqueness, and AllNodesList is added to from
-            // several threads without a lock.
+            // The random id is not checked for uniqueness.
             Node new_node = new Node(theServer, r.Next(), this, sHistory);
-            this.AllNodesList.Add(new_node);
+            lock (AllNodesList)
+            {
+                this.AllNodesList.Add(new_node);
+            }
             new_node.nodeFunc();
             
         }

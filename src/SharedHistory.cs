@@ -66,104 +66,107 @@ namespace test_thread
         /// </summary>
         public void UpdateSharedHistory(int upNode, int downNode, int docId, bool UpOrDown, int numOfChunks)
         {
-            // Counted once per report, so a fully reported transfer adds 2; PrintSharedHistory
-            // halves this total.
-            transactions+=1;
-            SharedHistoryNode up_temp, down_temp;
-            TempHistory tmp1, tmp2;
-            // Both branches run the same steps, so the UpOrDown flag does not change how a report
-            // is recorded.
-            if (UpOrDown==true)
+            lock (this)
             {
-                TempHistory temp = entryExists(upNode, downNode, docId);
-                if (temp != null)
-                {   //update shared history (nodes of this transaction have already submitted their history)
-                    if (temp.returnNumChunks() != numOfChunks)
-                    { //found document with given id and different number of chunks that the other one
+                // Counted once per report, so a fully reported transfer adds 2; PrintSharedHistory
+                // halves this total.
+                transactions+=1;
+                SharedHistoryNode up_temp, down_temp;
+                TempHistory tmp1, tmp2;
+                // Both branches run the same steps, so the UpOrDown flag does not change how a report
+                // is recorded.
+                if (UpOrDown==true)
+                {
+                    TempHistory temp = entryExists(upNode, downNode, docId);
+                    if (temp != null)
+                    {   //update shared history (nodes of this transaction have already submitted their history)
+                        if (temp.returnNumChunks() != numOfChunks)
+                        { //found document with given id and different number of chunks that the other one
+                            if ((up_temp = shExists(upNode)) == null)
+                            {   //create new node
+                                up_temp = new SharedHistoryNode(upNode);
+                                shistory.Add(up_temp);
+                            }
+                            if ((down_temp = shExists(downNode)) == null)
+                            {   //create new node
+                                down_temp = new SharedHistoryNode(downNode);
+                                shistory.Add(down_temp);
+                            }
+                            // Undoes the credit given on the first report using the first report's
+                            // chunk count; the second count is subtracted from the down node's upload,
+                            // which was never credited.
+                            up_temp.DecUpload(temp.returnNumChunks());   //decrease upload of transaction that was in mindset
+                            down_temp.DecDownload(temp.returnNumChunks());
+                            down_temp.DecUpload(numOfChunks);
+                            // A disagreement is only counted when a parked report is found, so an
+                            // unmatched report never counts as one.
+                            disagreements+=1;
+                        }
+                        // Removing the match means a third report of the same triple starts a new
+                        // pending entry instead of matching again.
+                        tmpHistory.Remove(temp);
+                    }
+                    else
+                    {   //other node has not submitted history
                         if ((up_temp = shExists(upNode)) == null)
                         {   //create new node
                             up_temp = new SharedHistoryNode(upNode);
                             shistory.Add(up_temp);
                         }
+                        up_temp.IncUpload(numOfChunks);
                         if ((down_temp = shExists(downNode)) == null)
                         {   //create new node
                             down_temp = new SharedHistoryNode(downNode);
                             shistory.Add(down_temp);
                         }
-                        // Undoes the credit given on the first report using the first report's
-                        // chunk count; the second count is subtracted from the down node's upload,
-                        // which was never credited.
-                        up_temp.DecUpload(temp.returnNumChunks());   //decrease upload of transaction that was in mindset
-                        down_temp.DecDownload(temp.returnNumChunks());
-                        down_temp.DecUpload(numOfChunks);
-                        // A disagreement is only counted when a parked report is found, so an
-                        // unmatched report never counts as one.
-                        disagreements+=1;
+                        down_temp.IncDownload(numOfChunks);
+                        //create new transaction entry in temp list of unmatched transactions
+                        tmp1 = new TempHistory(upNode, downNode, numOfChunks, docId);
+                        tmpHistory.Add(tmp1);
                     }
-                    // Removing the match means a third report of the same triple starts a new
-                    // pending entry instead of matching again.
-                    tmpHistory.Remove(temp);
                 }
                 else
-                {   //other node has not submitted history
-                    if ((up_temp = shExists(upNode)) == null)
-                    {   //create new node
-                        up_temp = new SharedHistoryNode(upNode);
-                        shistory.Add(up_temp);
+                {
+                    TempHistory temp = entryExists(upNode, downNode, docId);
+                    if (temp != null)
+                    {   //update shared history (nodes of this transaction have already submitted their history)
+                        if (temp.returnNumChunks() != numOfChunks)
+                        { //found document with given id and different number of chunks that the other one
+                            if ((up_temp = shExists(upNode)) == null)
+                            {   //create new node
+                                up_temp = new SharedHistoryNode(upNode);
+                                shistory.Add(up_temp);
+                            }
+                            if ((down_temp = shExists(downNode)) == null)
+                            {   //create new node
+                                down_temp = new SharedHistoryNode(downNode);
+                                shistory.Add(down_temp);
+                            }
+                            up_temp.DecUpload(temp.returnNumChunks());   //decrease upload of transaction that was in mindset
+                            down_temp.DecDownload(temp.returnNumChunks());
+                            down_temp.DecUpload(numOfChunks);
+                            disagreements++;
+                        }
+                        tmpHistory.Remove(temp);
                     }
-                    up_temp.IncUpload(numOfChunks);
-                    if ((down_temp = shExists(downNode)) == null)
-                    {   //create new node
-                        down_temp = new SharedHistoryNode(downNode);
-                        shistory.Add(down_temp);
-                    }
-                    down_temp.IncDownload(numOfChunks);
-                    //create new transaction entry in temp list of unmatched transactions
-                    tmp1 = new TempHistory(upNode, downNode, numOfChunks, docId);
-                    tmpHistory.Add(tmp1);
-                }
-            }
-            else
-            {
-                TempHistory temp = entryExists(upNode, downNode, docId);
-                if (temp != null)
-                {   //update shared history (nodes of this transaction have already submitted their history)
-                    if (temp.returnNumChunks() != numOfChunks)
-                    { //found document with given id and different number of chunks that the other one
+                    else
+                    {   //other node has not submitted history
                         if ((up_temp = shExists(upNode)) == null)
                         {   //create new node
                             up_temp = new SharedHistoryNode(upNode);
                             shistory.Add(up_temp);
                         }
+                        up_temp.IncUpload(numOfChunks);
                         if ((down_temp = shExists(downNode)) == null)
                         {   //create new node
                             down_temp = new SharedHistoryNode(downNode);
                             shistory.Add(down_temp);
                         }
-                        up_temp.DecUpload(temp.returnNumChunks());   //decrease upload of transaction that was in mindset
-                        down_temp.DecDownload(temp.returnNumChunks());
-                        down_temp.DecUpload(numOfChunks);
-                        disagreements++;
+                        down_temp.IncDownload(numOfChunks);
+                        //create new transaction entry in temp list of unmatched transactions
+                        tmp2 = new TempHistory(upNode, downNode, numOfChunks, docId);
+                        tmpHistory.Add(tmp2);
                     }
-                    tmpHistory.Remove(temp);
-                }
-                else
-                {   //other node has not submitted history
-                    if ((up_temp = shExists(upNode)) == null)
-                    {   //create new node
-                        up_temp = new SharedHistoryNode(upNode);
-                        shistory.Add(up_temp);
-                    }
-                    up_temp.IncUpload(numOfChunks);
-                    if ((down_temp = shExists(downNode)) == null)
-                    {   //create new node
-                        down_temp = new SharedHistoryNode(downNode);
-                        shistory.Add(down_temp);
-                    }
-                    down_temp.IncDownload(numOfChunks);
-                    //create new transaction entry in temp list of unmatched transactions
-                    tmp2 = new TempHistory(upNode, downNode, numOfChunks, docId);
-                    tmpHistory.Add(tmp2);
                 }
             }
         }
@@ -219,22 +222,28 @@ namespace test_thread
         /// </summary>
         public long getSharedUpload(int nodeId)
         {
-            foreach (SharedHistoryNode n in shistory)
+            lock (this)
             {
-                if (n.returnNodeId() == nodeId)
-                    return n.returnUpload();
+                foreach (SharedHistoryNode n in shistory)
+                {
+                    if (n.returnNodeId() == nodeId)
+                        return n.returnUpload();
+                }
+                return 0;
             }
-            return 0;
         }
 
         public long getSharedDownload(int nodeId)
         {
-            foreach (SharedHistoryNode n in shistory)
+            lock (this)
             {
-                if (n.returnNodeId() == nodeId)
-                    return n.returnDownload();
+                foreach (SharedHistoryNode n in shistory)
+                {
+                    if (n.returnNodeId() == nodeId)
+                        return n.returnDownload();
+                }
+                return 0;
             }
-            return 0;
         }
 
 
