@@ -12,9 +12,8 @@ namespace test_thread
         public Document(int id)
         {
             doc_id = id;
-            // Random.Next excludes its upper bound, so a document gets 1 to MAX_NUM_OF_CHUNKS - 1
-            // chunks, that is 1 to 9, never 10.
-            total_num_of_chunks = Program.r.Next(1,MAX_NUM_OF_CHUNKS);
+            // Random.Next excludes its upper bound, so a document gets 1 to MAX_NUM_OF_CHUNKS chunks.
+            total_num_of_chunks = Program.r.Next(1,MAX_NUM_OF_CHUNKS + 1);
         }
 
         public int returnDocId()

@@ -440,16 +440,14 @@ namespace test_thread
 					{
 						//calculate my rich
 						long upSh, downSh, upPr, downPr;
-						long myUpSh,myDownSh;
+						double myUpSh,myDownSh;
 						upSh = sHistory.getSharedUpload(currId);
 						downSh = sHistory.getSharedDownload(currId);
 						upPr = getPrivateUpload(currId);
 						downPr = getPrivateDownload(currId);
-						// Integer division floors the ratio before weighting: 5 up and 2 down from
-						// this peer gives 6/3 = 2, while 1 up and 2 down gives 2/3 = 0. The +1
-						// keeps an empty history at 1/1 = 1 and avoids dividing by zero.
-						myUpSh = (upPr + 1) / (downPr + 1);
-						myDownSh = (upSh + 1) / (downSh + 1);
+						// The +1 keeps an empty history at 1/1 = 1 and avoids dividing by zero.
+						myUpSh = Convert.ToDouble(upPr + 1) / Convert.ToDouble(downPr + 1);
+						myDownSh = Convert.ToDouble(upSh + 1) / Convert.ToDouble(downSh + 1);
 						// Private ratio weighs 0.4 and shared ratio 0.6, so both at 1 gives rich =
 						// 1.0, which fails the strict rich > 1.0 test below; a peer with no
 						// history is refused once the starter window has passed.
@@ -499,21 +497,19 @@ namespace test_thread
 				//calculate the others rich
 				long upSh, downSh, upPr, downPr;
 				long myUpSh, myDownSh;
-				long privRatio, otherRatio, myRatio;
+				double privRatio, otherRatio, myRatio;
 				upPr = getPrivateUpload(nodeId);
 				downPr = getPrivateDownload(nodeId);
 				upSh = sHistory.getSharedUpload(nodeId);
 				downSh = sHistory.getSharedDownload(nodeId);
 				myUpSh = sHistory.getSharedUpload(node_id);
 				myDownSh = sHistory.getSharedDownload(node_id);
-				// These ratios are longs from integer division, so 0.4, 1.1, 1.5 and 0.8 compare
-				// against whole numbers: otherRatio > 0.4 means at least 1, myRatio < 1.1 means 0
-				// or 1, myRatio > 1.5 means 2 or more, privRatio > 0.8 means at least 1.
-				privRatio = (upPr + 1) / (downPr + 1);
-				otherRatio = (upSh + 1) / (downSh + 1);
-				myRatio = (myUpSh + 1) / (myDownSh + 1);
+				// The +1 keeps an empty history at 1/1 = 1 and avoids dividing by zero.
+				privRatio = Convert.ToDouble(upPr + 1) / Convert.ToDouble(downPr + 1);
+				otherRatio = Convert.ToDouble(upSh + 1) / Convert.ToDouble(downSh + 1);
+				myRatio = Convert.ToDouble(myUpSh + 1) / Convert.ToDouble(myDownSh + 1);
 
-				// With incentives on, an uploader whose own shared ratio is 2 or more refuses
+				// With incentives on, an uploader whose own shared ratio is above 1.5 refuses
 				// every request, even before the connection check.
 				if ((Program.TEST_WITH_INCENTIVES == 1) && (myRatio > 1.5)) return false;
 				if (connected)

@@ -5,10 +5,12 @@ namespace test_thread.Tests
 {
     public class SimulationTests
     {
-        [Fact]
-        public void MainWritesOnlyItsOwnStatisticsOfEveryNodeAndTheSharedHistory()
+        [Theory]
+        [InlineData(0, "xwris_incentives")]
+        [InlineData(1, "me_incentives")]
+        public void MainWritesOnlyItsOwnStatisticsOfEveryNodeAndTheSharedHistory(int incentives, string resultsFolder)
         {
-            string stats = ProgramRuns.RunMain(0, "xwris_incentives");
+            string stats = ProgramRuns.RunMain(incentives, resultsFolder);
 
             Assert.DoesNotContain("OLDER RUN", stats);
             Assert.StartsWith("Server aborted\n\n\n---------------STATISTICS---------------\n", stats);
