@@ -115,17 +115,20 @@ namespace test_thread
 			System.Console.Write("Node " + node_id + " Aborting...\n");
 			ThreadStop = true;
 			//send signal to other client that this node is not longer present in the system
-			foreach (DocList di in downloadList)
+			lock (this)
 			{
-				UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
-				IAsyncResult result = d.BeginInvoke(di.getNodeId(), node_id, di.getDocId(),false, di.returnChunks(), null, null);
-				d.EndInvoke(result);
-			}
-			foreach (DocList di in uploadList)
-			{
-				UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
-				IAsyncResult result = d.BeginInvoke(node_id, di.getNodeId(), di.getDocId(),true, di.returnChunks(), null, null);
-				d.EndInvoke(result);
+				foreach (DocList di in downloadList)
+				{
+					UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
+					IAsyncResult result = d.BeginInvoke(di.getNodeId(), node_id, di.getDocId(),false, di.returnChunks(), null, null);
+					d.EndInvoke(result);
+				}
+				foreach (DocList di in uploadList)
+				{
+					UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
+					IAsyncResult result = d.BeginInvoke(node_id, di.getNodeId(), di.getDocId(),true, di.returnChunks(), null, null);
+					d.EndInvoke(result);
+				}
 			}
 			System.Console.Write("Node " + node_id + " Aborted\n");
 		}
@@ -181,38 +184,45 @@ namespace test_thread
 				if (Program.r.NextDouble() > 0.95)
 				{
 					Disconnect();
-					// The lists are walked under this node's lock while each partner removes its
-					// matching entry under its own lock.
+					// The lists are copied under this node's lock and the partners are told outside
+					// it, since each partner removes its matching entry under its own lock: two
+					// partners leaving at once would otherwise wait for each other's lock forever.
+					DocList[] downloads, uploads;
 					lock (this)
 					{
 						connected = false;
 						timer = 0;
-						foreach(DocList dl in downloadList)
-						{
-							// document stays in incompleted docs
-							//tell seller that the dowanload node is not longer connected to the system
-							UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
-							IAsyncResult result = d.BeginInvoke(dl.getNodeId(), node_id,dl.getDocId(),false, dl.returnChunks(), null, null);
-							d.EndInvoke(result);
+						downloads = downloadList.ToArray();
+						uploads = uploadList.ToArray();
+					}
+					foreach(DocList dl in downloads)
+					{
+						// document stays in incompleted docs
+						//tell seller that the dowanload node is not longer connected to the system
+						UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
+						IAsyncResult result = d.BeginInvoke(dl.getNodeId(), node_id,dl.getDocId(),false, dl.returnChunks(), null, null);
+						d.EndInvoke(result);
 
-							Node tmpNode = theProgram.getNode(dl.getNodeId());
-							tmpNode.RefreshUploadList(dl.getDocId(), node_id);
-						}
-						foreach (DocList dl in uploadList)
-						{
-							//send request to destination Node to delete this from download list
-							UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
-							IAsyncResult result = d.BeginInvoke(node_id, dl.getNodeId(), dl.getDocId(),true, dl.returnChunks(), null, null);
-							d.EndInvoke(result);
+						Node tmpNode = theProgram.getNode(dl.getNodeId());
+						tmpNode.RefreshUploadList(dl.getDocId(), node_id);
+					}
+					foreach (DocList dl in uploads)
+					{
+						//send request to destination Node to delete this from download list
+						UpdateSharedHistoryCaller d = new UpdateSharedHistoryCaller(sHistory.UpdateSharedHistory);
+						IAsyncResult result = d.BeginInvoke(node_id, dl.getNodeId(), dl.getDocId(),true, dl.returnChunks(), null, null);
+						d.EndInvoke(result);
 
-							Node tmpNode = theProgram.getNode(dl.getNodeId());
-							tmpNode.RefreshDownloadListItem(dl.getDocId(), node_id);
-						}
+						Node tmpNode = theProgram.getNode(dl.getNodeId());
+						tmpNode.RefreshDownloadListItem(dl.getDocId(), node_id);
 					}
 					// Both lists and the private history are emptied after the partners were told,
 					// so a reconnecting node starts with no history.
-					uploadList.Clear();
-					downloadList.Clear();
+					lock (this)
+					{
+						uploadList.Clear();
+						downloadList.Clear();
+					}
 					//delete PrivateHistory
 					lock (privateHistory) privateHistory.Clear();
 					System.Console.Write("Node " + node_id + " disconnected\n");
@@ -359,7 +369,9 @@ namespace test_thread
 		private void RefreshDownloadList()
 		{
 			DocList tmpDocList = null;
-			tmpDocList = downloadList.Find(getDownItem);//This will pick a semi random element from the list
+			// Partners remove their entries from this list under this node's lock, so this thread
+			// reads and changes it under the same lock.
+			lock (this) tmpDocList = downloadList.Find(getDownItem);//This will pick a semi random element from the list
 			bool finished = false;
 			if (tmpDocList != null)
 			{
@@ -414,7 +426,7 @@ namespace test_thread
 					
 					// The entry is removed after the loop-free Find, so removing here does not
 					// disturb an enumeration.
-					downloadList.Remove(tmpDocList);
+					lock (this) downloadList.Remove(tmpDocList);
 				}
 			}
 			theServer.RefreshNode(this);
@@ -471,7 +483,7 @@ namespace test_thread
 							{
 								//add to the download list
 								DocList newDocList = new DocList(id, currId,theServer.getTimestamp());
-								downloadList.Add(newDocList);
+								lock (this) downloadList.Add(newDocList);
 								//add to the incomplete doc list
 								if (!DocIncomplete(id))//just in case used to find a bug
 								{
@@ -661,12 +673,15 @@ namespace test_thread
 		//this function checks if doc is in the download list
 		private bool DocInDownloadList(int doc_id)
 		{
-			foreach (DocList de in downloadList)
+			lock (this)
 			{
-				if (de.getDocId() == doc_id)
-					return true;
+				foreach (DocList de in downloadList)
+				{
+					if (de.getDocId() == doc_id)
+						return true;
+				}
+				return false;
 			}
-			return false;
 		}
 		//this function chechs if the doc is in the completed docs
 		private bool DocComplete(int doc_id)

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
@@ -37,6 +38,62 @@ namespace test_thread.Tests
                 Program.TEST_WITH_INCENTIVES = 0;
                 ProgramRuns.Stop(prog);
             }
+        }
+
+        [Fact]
+        public void ADownloaderAndItsSellerThatLeaveAtOnceBothGetThrough()
+        {
+            ProgramRuns.CaptureStatistics();
+            Program prog = ProgramRuns.NewIdleProgram();
+            Random random = Program.r;
+            var leaving = new List<Thread>();
+            try
+            {
+                var nodes = (List<Node>)typeof(Program)
+                    .GetField("AllNodesList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(prog);
+                while (nodes.Count < Server.SERVER_CAPACITY)
+                    Thread.Sleep(10);
+                Node downloader = nodes[0], seller = nodes[1];
+                ((List<DocList>)Field(downloader, "downloadList")).Add(new DocList(3, seller.returnNodeId(), 0));
+                ((List<DocList>)Field(seller, "uploadList")).Add(new DocList(3, downloader.returnNodeId(), 0));
+                Program.r = new AlwaysLeaves();
+                foreach (Node n in new[] { downloader, seller })
+                {
+                    typeof(Node).GetField("connected", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(n, true);
+                    leaving.Add(new Thread(() => typeof(Node)
+                        .GetMethod("PeriodicConnection", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(n, null)));
+                }
+                // Both stop where they look their partner up, then go on together.
+                lock (nodes)
+                {
+                    foreach (Thread t in leaving)
+                    {
+                        t.Start();
+                        while ((t.ThreadState & ThreadState.WaitSleepJoin) == 0)
+                            Thread.Sleep(10);
+                    }
+                }
+                foreach (Thread t in leaving)
+                    Assert.True(t.Join(60000), "a leaving node waits forever for its partner's lock");
+            }
+            finally
+            {
+                foreach (Thread t in leaving)
+                    t.Abort();
+                Program.r = random;
+                ProgramRuns.Stop(prog);
+            }
+        }
+
+        static object Field(Node node, string name)
+        {
+            return typeof(Node).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(node);
+        }
+
+        /// <summary>Every draw is above 0.95, so a connected node leaves.</summary>
+        class AlwaysLeaves : Random
+        {
+            public override double NextDouble() { return 0.99; }
         }
     }
 }
