@@ -27,7 +27,17 @@ namespace test_thread
             AbortedNodes++;
         }
 
-        public static Random r = new Random();
+        // Every node thread draws from this one generator, and Random is not thread-safe, so each
+        // draw is taken under its lock.
+        public static Random r = new LockedRandom();
+
+        class LockedRandom : Random
+        {
+            public override int Next() { lock (this) return base.Next(); }
+            public override int Next(int maxValue) { lock (this) return base.Next(maxValue); }
+            public override int Next(int minValue, int maxValue) { lock (this) return base.Next(minValue, maxValue); }
+            public override double NextDouble() { lock (this) return base.NextDouble(); }
+        }
 
         public static void InitWriter() {
             if (Program.TEST_WITH_INCENTIVES == 0)
