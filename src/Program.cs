@@ -69,10 +69,12 @@ namespace test_thread
             // WriteToSteam locks on sw and would throw if it were null.
             InitWriter();
 
-            // Node threads are aborted before the stats are read so the lists stop changing while
-            // they are printed.
+            // Node threads are aborted, and waited for, before the stats are read so the lists stop
+            // changing while they are printed.
             foreach (Thread t in prog.AllThreads)
                 t.Abort();
+            foreach (Thread t in prog.AllThreads)
+                t.Join();
 
             prog.theServer.stopServer();
             prog.sHistory.stopSharedHistory();
