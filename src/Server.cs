@@ -13,10 +13,13 @@ namespace test_thread
 
         public void PrintConnectedNodes()
         {
-            foreach (Entry e in entries)
+            lock (entries)
             {
-                Program.WriteToSteam(string.Concat("Node: ", e.returnEntryNodeId(), "\n"));
-                e.PrintDocList();
+                foreach (Entry e in entries)
+                {
+                    Program.WriteToSteam(string.Concat("Node: ", e.returnEntryNodeId(), "\n"));
+                    e.PrintDocList();
+                }
             }
         }
 

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace test_thread.Tests
@@ -25,6 +27,43 @@ namespace test_thread.Tests
 
                 server.LeaveServer(node);
                 Assert.DoesNotContain(7, server.SearchNodes(docs[0]));
+            }
+            finally
+            {
+                ProgramRuns.Stop(prog);
+            }
+        }
+
+        [Fact]
+        public void ANodeThatJoinsWhileTheConnectedNodesArePrintedWaitsForThePrint()
+        {
+            var output = ProgramRuns.CaptureStatistics();
+            Program prog = ProgramRuns.NewIdleProgram();
+            Server server = prog.theServer;
+            var first = new Node(server, 7, prog, prog.sHistory);
+            var late = new Node(server, 8, prog, prog.sHistory);
+            Exception error = null;
+            var printer = new Thread(() => { try { server.PrintConnectedNodes(); } catch (Exception e) { error = e; } });
+            var joiner = new Thread(() => server.JoinServer(late));
+            try
+            {
+                server.JoinServer(first);
+                // The printer stops at its first write, while the other node joins.
+                lock (Program.sw)
+                {
+                    printer.Start();
+                    while ((printer.ThreadState & ThreadState.WaitSleepJoin) == 0)
+                        Thread.Sleep(10);
+                    joiner.Start();
+                    while ((joiner.ThreadState & (ThreadState.WaitSleepJoin | ThreadState.Stopped)) == 0)
+                        Thread.Sleep(10);
+                }
+                printer.Join();
+                joiner.Join();
+
+                Assert.Null(error);
+                Assert.StartsWith("Node: 7\n", ProgramRuns.Written(output));
+                Assert.Contains(8, server.SearchNodes(late.RefreshDocList()[0].returnDocId()));
             }
             finally
             {
