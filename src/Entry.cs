@@ -20,16 +20,16 @@ namespace test_thread
         public void PrintDocList()
         {
             int i=1;
-            Program.WriteToSteam("\tDocs: ");
+            Program.WriteToStream("\tDocs: ");
             foreach (DocEntry d in docList)
             {
-                Program.WriteToSteam(d.returnDocId().ToString());
+                Program.WriteToStream(d.returnDocId().ToString());
                 // Puts a separator between items but not after the last one, e.g. "3 ,7 ,12".
                 if (i< docList.Count)
-                    Program.WriteToSteam(" ,");
+                    Program.WriteToStream(" ,");
                 i++;
             }
-            Program.WriteToSteam("\n");
+            Program.WriteToStream("\n");
         }
 
         public int returnEntryNodeId()

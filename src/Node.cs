@@ -52,63 +52,63 @@ namespace test_thread
 		public void printCompletedDocs()
 		{
 			int i = 1;
-			Program.WriteToSteam("\tCompleted Docs: ");
+			Program.WriteToStream("\tCompleted Docs: ");
 			foreach (DocEntry doc in completedDocs)
 			{
-				Program.WriteToSteam(doc.returnDocId() + "(" + doc.returnNumChunks() + ")");
-				if (i < completedDocs.Count) Program.WriteToSteam(" ,");
+				Program.WriteToStream(doc.returnDocId() + "(" + doc.returnNumChunks() + ")");
+				if (i < completedDocs.Count) Program.WriteToStream(" ,");
 				i++;
 			}
-			Program.WriteToSteam("\n");
+			Program.WriteToStream("\n");
 		}
 		public void printIncompleteDocs()
 		{
 			int i = 1;
 			
-			Program.WriteToSteam("\tIncomplete Docs: ");
+			Program.WriteToStream("\tIncomplete Docs: ");
 			foreach (DocEntry doc in incompleteDocs)
 			{
-				Program.WriteToSteam(doc.returnDocId() + "(" + doc.returnNumChunks() + ")");
-				if (i < incompleteDocs.Count) Program.WriteToSteam(" ,");
+				Program.WriteToStream(doc.returnDocId() + "(" + doc.returnNumChunks() + ")");
+				if (i < incompleteDocs.Count) Program.WriteToStream(" ,");
 				i++;
 			}
-			Program.WriteToSteam("\n");
+			Program.WriteToStream("\n");
 		}
 		public void printUploadList()
 		{
 			int i = 1;
-			Program.WriteToSteam("\tUpload List: ");
+			Program.WriteToStream("\tUpload List: ");
 			foreach (DocList doc in uploadList)
 			{
-				Program.WriteToSteam("Node: " + doc.getNodeId() + ", Doc: " + doc.getDocId());
-				if (i < uploadList.Count) Program.WriteToSteam(" ,");
+				Program.WriteToStream("Node: " + doc.getNodeId() + ", Doc: " + doc.getDocId());
+				if (i < uploadList.Count) Program.WriteToStream(" ,");
 				i++;
 			}
-			Program.WriteToSteam("\n");
+			Program.WriteToStream("\n");
 		}
 		public void printDownloadList()
 		{
 			int i = 1;
-			Program.WriteToSteam("\tDownload List: ");
+			Program.WriteToStream("\tDownload List: ");
 			foreach (DocList doc in downloadList)
 			{
-				Program.WriteToSteam("Node: " + doc.getNodeId() + ", Doc: " + doc.getDocId());
-				if (i < downloadList.Count) Program.WriteToSteam(" ,");
+				Program.WriteToStream("Node: " + doc.getNodeId() + ", Doc: " + doc.getDocId());
+				if (i < downloadList.Count) Program.WriteToStream(" ,");
 				i++;
 			}
-			Program.WriteToSteam("\n");
+			Program.WriteToStream("\n");
 		}
 		public void printPrivateHistory()
 		{
 			int i = 1;
-			Program.WriteToSteam("\tPrivate History of node " + node_id + ":\n");
+			Program.WriteToStream("\tPrivate History of node " + node_id + ":\n");
 			foreach (PrHistoryNode prh in privateHistory)
 			{
-				Program.WriteToSteam("\t\tNode: " + prh.returnNodeId() + ", Upload: " + prh.returnUpload() + ", Download: " + prh.returnDownload());
-				if (i < privateHistory.Count) Program.WriteToSteam("\n");
+				Program.WriteToStream("\t\tNode: " + prh.returnNodeId() + ", Upload: " + prh.returnUpload() + ", Download: " + prh.returnDownload());
+				if (i < privateHistory.Count) Program.WriteToStream("\n");
 				i++;
 			}
-			Program.WriteToSteam("\n");
+			Program.WriteToStream("\n");
 		}
 		public void stopNode()
 		{

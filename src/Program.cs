@@ -47,7 +47,7 @@ namespace test_thread
             sw = new StreamWriter(file);
         }
 
-        public static void WriteToSteam(string message)
+        public static void WriteToStream(string message)
         {
             lock (sw)
             {
@@ -66,7 +66,7 @@ namespace test_thread
             Console.Write("\n\n-----------------Simulation ended. Writing to file!---------------\n\n");
 
             // The writer must exist before threads are aborted or stats printed, because
-            // WriteToSteam locks on sw and would throw if it were null.
+            // WriteToStream locks on sw and would throw if it were null.
             InitWriter();
 
             // Node threads are aborted, and waited for, before the stats are read so the lists stop
@@ -131,13 +131,13 @@ namespace test_thread
 
         private void PrintStats(Program pr)
         {
-            Program.WriteToSteam("\n\n---------------STATISTICS---------------\n\n");
+            Program.WriteToStream("\n\n---------------STATISTICS---------------\n\n");
 
             //Print Node Info           
-            Program.WriteToSteam("\n\t\tNODES\n");
+            Program.WriteToStream("\n\t\tNODES\n");
             foreach (Node n in this.AllNodesList)
             {
-                Program.WriteToSteam(string.Concat("\nNode ", n.returnNodeId(), " (", n.returnState(), "):\n"));
+                Program.WriteToStream(string.Concat("\nNode ", n.returnNodeId(), " (", n.returnState(), "):\n"));
                 n.printCompletedDocs();
                 n.printIncompleteDocs();
                 n.printDownloadList();
@@ -145,9 +145,9 @@ namespace test_thread
                 n.printPrivateHistory();   //Print collected info about others we have seen so far
             }
 
-            Program.WriteToSteam("\n\n\t\tSHARED HISTORY\n");
+            Program.WriteToStream("\n\n\t\tSHARED HISTORY\n");
             this.sHistory.PrintSharedHistory();
-            Program.WriteToSteam("\n\n\n-------------END STATISTICS-------------\n\n");
+            Program.WriteToStream("\n\n\n-------------END STATISTICS-------------\n\n");
         }
 
         private void InitNodes()       //Creates the initial nodes threads

@@ -17,7 +17,7 @@ namespace test_thread
             {
                 foreach (Entry e in entries)
                 {
-                    Program.WriteToSteam(string.Concat("Node: ", e.returnEntryNodeId(), "\n"));
+                    Program.WriteToStream(string.Concat("Node: ", e.returnEntryNodeId(), "\n"));
                     e.PrintDocList();
                 }
             }
@@ -112,11 +112,11 @@ namespace test_thread
             }
             catch (ThreadAbortException abortException)
             {
-                Program.WriteToSteam(abortException.Message.ToString());
+                Program.WriteToStream(abortException.Message.ToString());
             }
             finally
             {
-                Program.WriteToSteam("Server aborted\n");
+                Program.WriteToStream("Server aborted\n");
             }
         }
 

@@ -31,12 +31,12 @@ namespace test_thread
                 // Adding 1 to both sides avoids dividing by zero; for example upload 4 and
                 // download 0 give a ratio of 5 / 1 = 5.
                 node_ratio = Convert.ToDouble((n.returnUpload()+1)) / Convert.ToDouble((n.returnDownload()+1));
-                Program.WriteToSteam(string.Concat("\tNode: ", n.returnNodeId(), " Upload: ", n.returnUpload(), ", Download: ", n.returnDownload(), ", Ratio: ", node_ratio , "\n"));
+                Program.WriteToStream(string.Concat("\tNode: ", n.returnNodeId(), " Upload: ", n.returnUpload(), ", Download: ", n.returnDownload(), ", Ratio: ", node_ratio , "\n"));
             }
-            Program.WriteToSteam(string.Concat("\n\tDisagreements = ", disagreements));
+            Program.WriteToStream(string.Concat("\n\tDisagreements = ", disagreements));
             // Each transfer is reported by both sides, so halving gives transfers; an odd count is
             // truncated by integer division.
-            Program.WriteToSteam(string.Concat("\n\tTransactions = ", transactions / 2));
+            Program.WriteToStream(string.Concat("\n\tTransactions = ", transactions / 2));
         }
 
         public void stopSharedHistory()
@@ -51,7 +51,7 @@ namespace test_thread
             }
             catch (ThreadAbortException abortException)
             {
-                Program.WriteToSteam(abortException.Message.ToString());
+                Program.WriteToStream(abortException.Message.ToString());
             }
             finally
             {
