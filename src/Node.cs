@@ -452,18 +452,18 @@ namespace test_thread
 					{
 						//calculate my rich
 						long upSh, downSh, upPr, downPr;
-						double myUpSh,myDownSh;
+						double privRatio, otherRatio;
 						upSh = sHistory.getSharedUpload(currId);
 						downSh = sHistory.getSharedDownload(currId);
 						upPr = getPrivateUpload(currId);
 						downPr = getPrivateDownload(currId);
 						// The +1 keeps an empty history at 1/1 = 1 and avoids dividing by zero.
-						myUpSh = Convert.ToDouble(upPr + 1) / Convert.ToDouble(downPr + 1);
-						myDownSh = Convert.ToDouble(upSh + 1) / Convert.ToDouble(downSh + 1);
+						privRatio = Convert.ToDouble(upPr + 1) / Convert.ToDouble(downPr + 1);
+						otherRatio = Convert.ToDouble(upSh + 1) / Convert.ToDouble(downSh + 1);
 						// Private ratio weighs 0.4 and shared ratio 0.6, so both at 1 gives rich =
 						// 1.0, which fails the strict rich > 1.0 test below; a peer with no
 						// history is refused once the starter window has passed.
-						double rich = Convert.ToDouble(myUpSh) * 0.4 + Convert.ToDouble(myDownSh) * 0.6;
+						double rich = privRatio * 0.4 + otherRatio * 0.6;
 
 						Node tmpNode = theProgram.getNode(currId);
 						bool test_incentives = false;
