@@ -26,7 +26,7 @@ namespace test_thread
 		private int node_id;//for debuging
 		private int timer;
 
-		//Doc lists Part #3
+		//Doc lists
 		private List<DocEntry> completedDocs = new List<DocEntry>();
 		private List<DocEntry> incompleteDocs = new List<DocEntry>();
 		private List<DocList> downloadList = new List<DocList>();
@@ -656,7 +656,7 @@ namespace test_thread
 		private bool DocExists(int doc_id)
 		{
 			if (DocIncomplete(doc_id) || DocComplete(doc_id))
-				return true; ;
+				return true;
 
 			return false;
 		}

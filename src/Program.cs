@@ -180,8 +180,7 @@ namespace test_thread
             {
                 // This value is never used; the Document constructor draws its own chunk count.
                 int chunks = r.Next(1, Document.MAX_NUM_OF_CHUNKS);
-                int id = i;
-                Document d = new Document(id);
+                Document d = new Document(i);
                 this.AllDocsList.Add(d);
             }
                      

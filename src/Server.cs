@@ -112,7 +112,7 @@ namespace test_thread
             }
             catch (ThreadAbortException abortException)
             {
-                Program.WriteToStream(abortException.Message.ToString());
+                Program.WriteToStream(abortException.Message);
             }
             finally
             {

@@ -27,7 +27,6 @@ namespace test_thread
             double node_ratio =0; 
             foreach (SharedHistoryNode n in shistory)
             {
-                node_ratio = n.returnUpload();
                 // Adding 1 to both sides avoids dividing by zero; for example upload 4 and
                 // download 0 give a ratio of 5 / 1 = 5.
                 node_ratio = Convert.ToDouble((n.returnUpload()+1)) / Convert.ToDouble((n.returnDownload()+1));
@@ -51,7 +50,7 @@ namespace test_thread
             }
             catch (ThreadAbortException abortException)
             {
-                Program.WriteToStream(abortException.Message.ToString());
+                Program.WriteToStream(abortException.Message);
             }
             finally
             {
@@ -72,7 +71,6 @@ namespace test_thread
                 // halves this total.
                 transactions+=1;
                 SharedHistoryNode up_temp, down_temp;
-                TempHistory tmp1, tmp2;
                 // Both branches run the same steps, so the UpOrDown flag does not change how a report
                 // is recorded.
                 if (UpOrDown==true)
@@ -121,8 +119,7 @@ namespace test_thread
                         }
                         down_temp.IncDownload(numOfChunks);
                         //create new transaction entry in temp list of unmatched transactions
-                        tmp1 = new TempHistory(upNode, downNode, numOfChunks, docId);
-                        tmpHistory.Add(tmp1);
+                        tmpHistory.Add(new TempHistory(upNode, downNode, numOfChunks, docId));
                     }
                 }
                 else
@@ -164,8 +161,7 @@ namespace test_thread
                         }
                         down_temp.IncDownload(numOfChunks);
                         //create new transaction entry in temp list of unmatched transactions
-                        tmp2 = new TempHistory(upNode, downNode, numOfChunks, docId);
-                        tmpHistory.Add(tmp2);
+                        tmpHistory.Add(new TempHistory(upNode, downNode, numOfChunks, docId));
                     }
                 }
             }
