@@ -605,7 +605,7 @@ namespace test_thread
 		{
 
 			//number of docs that this node has
-			int numOfDocs = Program.r.Next(1, 30);
+			int numOfDocs = Program.r.Next(1, Document.SYSTEM_CAPACITY);
 			Document tmpDoc;
 			for (int i = 0; i < numOfDocs; i++)
 			{
